@@ -1,0 +1,11 @@
+namespace Dalvato.Go.Trace
+{
+    public enum TraceLevel
+    {
+        Verbose,
+        Info,
+        Notice,
+        Warning,
+        Error
+    }
+}
