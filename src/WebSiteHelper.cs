@@ -55,9 +55,8 @@ namespace Dalvato.Go.Upgrader
                 return true;
             }
 
-            // The pool is polled once a second. Each Start call moves the deadline one more
-            // timeout further out, so a pool that keeps falling back to Stopped extends the wait
-            // each time.
+            // The pool is polled once a second until the deadline; a pool that keeps falling back
+            // to Stopped is started again on each poll, within the same deadline.
             var deadline = DateTime.Now + timeout;
             while (DateTime.Now < deadline)
             {
@@ -70,7 +69,6 @@ namespace Dalvato.Go.Upgrader
                     case ObjectState.Stopped:
                         Tracer.Trace(TraceLevel.Notice,string.Format("\t\tApplication pool '{0}' is {1}. Starting it ...", pool.Name, pool.State));
                         pool.Start();
-                        deadline += timeout;
                         break;
 
                     case ObjectState.Starting:
@@ -117,7 +115,7 @@ namespace Dalvato.Go.Upgrader
         }
 
         /// <summary>
-        /// Mirror of TryStart: each Stop call extends the deadline by one timeout, and a pool still
+        /// Mirror of TryStart: the pool is polled until a fixed deadline, and a pool still
         /// Stopping at the end counts as failure.
         /// </summary>
         private static bool TryStop(ApplicationPool pool, TimeSpan timeout)
@@ -141,7 +139,6 @@ namespace Dalvato.Go.Upgrader
                     case ObjectState.Started:
                         Tracer.Trace(TraceLevel.Notice,string.Format("\t\tApplication pool '{0}' is {1}. Stopping it ...", pool.Name, pool.State));
                         pool.Stop();
-                        deadline += timeout;
                         break;
 
                     case ObjectState.Starting:
