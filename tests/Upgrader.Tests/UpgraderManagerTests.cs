@@ -78,6 +78,19 @@ public class UpgraderManagerTests : WorkingFolder
     }
 
     [Fact]
+    public void UnsignedSelfExtractingPackageIsNotRun()
+    {
+        Write(Upload + "/Application/package.exe", "touch ran", executable: true);
+
+        new UpgraderManager().UpgradeAll();
+
+        Assert.False(File.Exists("ran"));
+        Assert.Contains("package.exe: not a PE file.", Trace);
+        Assert.Contains("No valid SFX application file to be updated.", Trace);
+        Assert.Empty(Directory.GetFileSystemEntries(Upload + "/Application"));
+    }
+
+    [Fact]
     public void UnsignedServiceControllerIsRefused()
     {
         Write(Televis + "/ServiceController/ServiceController.exe", "production");
