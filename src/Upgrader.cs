@@ -346,7 +346,7 @@ namespace Dalvato.Go.Upgrader
 
                 try
                 {
-                    var s = new ServiceController("TelevisService");
+                    using var s = new ServiceController("TelevisService");
 
                     Tracer.Trace(TraceLevel.Info, "Starting TelevisService ...");
                     s.Start();
@@ -388,7 +388,7 @@ namespace Dalvato.Go.Upgrader
 
                 try
                 {
-                    var s = new ServiceController("TelevisService");
+                    using var s = new ServiceController("TelevisService");
 
                     Tracer.Trace(TraceLevel.Info, "Stopping TelevisService ...");
 

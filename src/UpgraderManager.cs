@@ -247,7 +247,7 @@ namespace Dalvato.Go.Upgrader
                 Tracer.Trace(TraceLevel.Info, $"[Environment Setup] {StringHelper.Multiply("-", 80)}");
                 EnvironmentEnableArrReverseProxy();
 
-                if (targetVersionInfo.ProductMinorPart >= 2)
+                if (targetVersionInfo.ProductMajorPart > 10 || targetVersionInfo.ProductMinorPart >= 2)
                 {
                     Tracer.Trace(TraceLevel.Info, $"[Environment Setup] {StringHelper.Multiply("-", 80)}");
                     EnvironmentInstallEwsPrerequisites();
@@ -440,7 +440,7 @@ namespace Dalvato.Go.Upgrader
 
                 File.Move(electedFile, Path.Combine(workingDirectory, sourceFile));
 
-                Process? process = Process.Start(new ProcessStartInfo(sourceFile)
+                using Process? process = Process.Start(new ProcessStartInfo(sourceFile)
                 {
                     Arguments = $"-Y",
                     RedirectStandardOutput = true,
@@ -455,10 +455,14 @@ namespace Dalvato.Go.Upgrader
                     return;
                 }
 
+                // The redirected output is drained so that a long file list cannot fill the pipe and block the extractor.
+                process.BeginOutputReadLine();
+
                 var maxDuration = TimeSpan.FromMinutes(5.0);
                 if (!process.WaitForExit((int)maxDuration.TotalMilliseconds))
                 {
                     Tracer.Trace(TraceLevel.Error, $"> Error while applying the upgrade. The process hasn't exited after {maxDuration}.");
+                    process.Kill(entireProcessTree: true);
                     return;
                 }
 

@@ -13,7 +13,7 @@ namespace System.ServiceProcess
         Running = 4
     }
 
-    public class ServiceController
+    public class ServiceController : Component
     {
         private readonly string _name;
 
