@@ -96,10 +96,10 @@ namespace Dalvato.Go.Upgrader
                 } while (DateTime.Now <= quitTime + maximumWait);
 
 
-                foreach (var p in Process.GetProcessesByName(processName))
+                foreach (var process in Process.GetProcessesByName(processName))
                 {
                     Tracer.Trace(TraceLevel.Warning, string.Format("... {0}.exe seems to be still running after service stop attempt and a {1}-seconds delay; it's now going to be killed.", processName, maximumWait.TotalSeconds));
-                    p.Kill();
+                    process.Kill();
                 }
             }
             catch (Exception ex)
@@ -174,20 +174,20 @@ namespace Dalvato.Go.Upgrader
         {
             try
             {
-                var p = Process.GetProcessesByName("LLExec");
+                var processes = Process.GetProcessesByName("LLExec");
 
-                if (p.Length == 0)
+                if (processes.Length == 0)
                 {
                     Tracer.Trace(TraceLevel.Info, "No process named LLExec has been found.");
                 }
                 else
                 {
-                    foreach (var i in p)
+                    foreach (var process in processes)
                     {
-                        i.Kill();
+                        process.Kill();
                     }
 
-                    Tracer.Trace(TraceLevel.Info, string.Format("{0} process(es) named {1} have been stopped.", p.Length, "LLExec"));
+                    Tracer.Trace(TraceLevel.Info, string.Format("{0} process(es) named {1} have been stopped.", processes.Length, "LLExec"));
                 }
             }
             catch (Exception ex)
@@ -197,9 +197,9 @@ namespace Dalvato.Go.Upgrader
 
             try
             {
-                var p = Process.GetProcessesByName("Modbus2GDBGateway");
+                var processes = Process.GetProcessesByName("Modbus2GDBGateway");
 
-                if (p.Length == 0)
+                if (processes.Length == 0)
                 {
                     Tracer.Trace(TraceLevel.Info, "No process named Modbus2GDBGateway has been found.");
                     // Leaving early here is harmless only because this is the last step of the
@@ -207,9 +207,9 @@ namespace Dalvato.Go.Upgrader
                     return;
                 }
 
-                foreach (var i in p)
+                foreach (var process in processes)
                 {
-                    i.Kill();
+                    process.Kill();
                 }
 
                 Tracer.Trace(TraceLevel.Info, "Process Modbus2GDBGateway has been stopped.");
@@ -236,17 +236,17 @@ namespace Dalvato.Go.Upgrader
 
             try
             {
-                var p = Process.GetProcessesByName("ServiceController");
+                var processes = Process.GetProcessesByName("ServiceController");
 
-                if (p.Length == 0)
+                if (processes.Length == 0)
                 {
                     Tracer.Trace(TraceLevel.Warning, "No process named ServiceController has been found.");
                     return true;
                 }
 
-                foreach (var i in p)
+                foreach (var process in processes)
                 {
-                    i.Kill();
+                    process.Kill();
                 }
 
                 Tracer.Trace(TraceLevel.Info, "Process ServiceController has been stopped.");
@@ -270,11 +270,11 @@ namespace Dalvato.Go.Upgrader
             }
 
             var serviceControllerFilename = "ServiceController.exe";
-            var p = FileSystemHelper.Combine(Paths.ServiceControllerFolder, serviceControllerFilename);
+            var serviceControllerPath = FileSystemHelper.Combine(Paths.ServiceControllerFolder, serviceControllerFilename);
 
-            if (!File.Exists(p))
+            if (!File.Exists(serviceControllerPath))
             {
-                Tracer.Trace(TraceLevel.Error, "Error while starting the Service Controller process: " + p + " not found.");
+                Tracer.Trace(TraceLevel.Error, "Error while starting the Service Controller process: " + serviceControllerPath + " not found.");
                 return;
             }
 
@@ -283,8 +283,8 @@ namespace Dalvato.Go.Upgrader
                 Tracer.Trace(TraceLevel.Info,"Starting " + serviceControllerFilename + " process as the logged-in user ...");
                 // Launched in the logged-in user's session and not waited on; only the launch
                 // itself is checked.
-                if ( !ProcessAsUser.ExecuteExternal( SynchronousPolicy.Asynchronous, p, null, true, true ).HasBeenLaunched ) {
-                    Tracer.Trace(TraceLevel.Error, "Failed to launch " + p + ".");
+                if ( !ProcessAsUser.ExecuteExternal( SynchronousPolicy.Asynchronous, serviceControllerPath, null, true, true ).HasBeenLaunched ) {
+                    Tracer.Trace(TraceLevel.Error, "Failed to launch " + serviceControllerPath + ".");
                     return;
                 }
 
@@ -294,15 +294,15 @@ namespace Dalvato.Go.Upgrader
             }
             catch (Exception ex)
             {
-                Tracer.Trace(TraceLevel.Error, "Error while starting " + p + ".", ex);
+                Tracer.Trace(TraceLevel.Error, "Error while starting " + serviceControllerPath + ".", ex);
             }
         }
 
         private int StartTelevisProcess()
         {
-            var t = "TelevisService.exe";
+            var televisFileName = "TelevisService.exe";
 
-            var televisExecutable = FileSystemHelper.Combine(Paths.BackendFolder, t);
+            var televisExecutable = FileSystemHelper.Combine(Paths.BackendFolder, televisFileName);
 
             if ( !File.Exists(televisExecutable) )
             {
@@ -315,7 +315,7 @@ namespace Dalvato.Go.Upgrader
                 // Raised only when the service runs as a plain process.
                 FileSystemHelper.FileSemaphoreOn( FileSystemHelper.Combine( Paths.BackendFolder, "ProposeDebugAttachment" ) );
 
-                Tracer.Trace(TraceLevel.Info,"Starting " + t + " as a process...");
+                Tracer.Trace(TraceLevel.Info,"Starting " + televisFileName + " as a process...");
                 Process.Start(televisExecutable);
 
                 //  Asynchronous call.
@@ -334,35 +334,35 @@ namespace Dalvato.Go.Upgrader
         private int StartTelevisService()
         {
             var result = 0;
-            // At least one attempt is made even if the setting is 0 or negative. m counts the
-            // attempts left and i1 is the number of the current one, for example n=3 gives
-            // attempts 1/3, 2/3 and 3/3.
-            var n = Utilities.NoLessThan( Properties.Settings.Default.NumberOfServiceStartStopAttempts, 1 );
-            var m = n;
+            // At least one attempt is made even if the setting is 0 or negative. attemptsLeft counts
+            // the attempts left and attempt is the number of the current one, for example 3 attempts
+            // give 1/3, 2/3 and 3/3.
+            var attempts = Utilities.NoLessThan( Properties.Settings.Default.NumberOfServiceStartStopAttempts, 1 );
+            var attemptsLeft = attempts;
 
             do
             {
-                var i1 = n + 1 - m;
+                var attempt = attempts + 1 - attemptsLeft;
 
                 try
                 {
-                    using var s = new ServiceController("TelevisService");
+                    using var service = new ServiceController("TelevisService");
 
                     Tracer.Trace(TraceLevel.Info, "Starting TelevisService ...");
-                    s.Start();
+                    service.Start();
                     // The timeout never drops below two minutes, whatever the setting.
-                    s.WaitForStatus(ServiceControllerStatus.Running, Utilities.NoLessThan(Properties.Settings.Default.TimeoutStartingService, TimeSpan.FromMinutes(2)));
+                    service.WaitForStatus(ServiceControllerStatus.Running, Utilities.NoLessThan(Properties.Settings.Default.TimeoutStartingService, TimeSpan.FromMinutes(2)));
                     Tracer.Trace(TraceLevel.Info, "... TelevisService is started.");
 
                     result = 0;
-                    // Setting m to 0 ends the loop on the first success.
-                    m = 0;
+                    // Setting attemptsLeft to 0 ends the loop on the first success.
+                    attemptsLeft = 0;
                 }
                 catch (Exception ex)
                 {
-                    Tracer.Trace(TraceLevel.Error, string.Format("... Error while starting service (attempt {0}/{1}).", i1, n), ex);
+                    Tracer.Trace(TraceLevel.Error, string.Format("... Error while starting service (attempt {0}/{1}).", attempt, attempts), ex);
 
-                    m--;
+                    attemptsLeft--;
 
                     // The wait also runs after the last failed attempt, so the total time includes
                     // one extra pause.
@@ -370,7 +370,7 @@ namespace Dalvato.Go.Upgrader
 
                     result = 1;
                 }
-            } while ( m > 0 );
+            } while ( attemptsLeft > 0 );
 
             return result;
         }
@@ -378,48 +378,48 @@ namespace Dalvato.Go.Upgrader
 
         private void StopTelevisService()
         {
-            var n = Utilities.NoLessThan( Properties.Settings.Default.NumberOfServiceStartStopAttempts, 1 );
-            var m = n;
+            var attempts = Utilities.NoLessThan( Properties.Settings.Default.NumberOfServiceStartStopAttempts, 1 );
+            var attemptsLeft = attempts;
 
             do
             {
                 // Same attempt numbering as the start loop.
-                var i1 = n + 1 - m;
+                var attempt = attempts + 1 - attemptsLeft;
 
                 try
                 {
-                    using var s = new ServiceController("TelevisService");
+                    using var service = new ServiceController("TelevisService");
 
                     Tracer.Trace(TraceLevel.Info, "Stopping TelevisService ...");
 
-                    s.Stop();
+                    service.Stop();
 
-                    s.WaitForStatus(ServiceControllerStatus.Stopped, Properties.Settings.Default.TimeoutStoppingService);
+                    service.WaitForStatus(ServiceControllerStatus.Stopped, Properties.Settings.Default.TimeoutStoppingService);
 
                     Tracer.Trace(TraceLevel.Info, "... TelevisService service is now stopped, but the process is still running. Waiting for it to terminate...");
 
-                    m = 0;
+                    attemptsLeft = 0;
                 }
                 catch (Exception ex)
                 {
-                    Tracer.Trace(TraceLevel.Error, string.Format("... Error while stopping service (attempt {0}/{1}).", i1, n), ex);
+                    Tracer.Trace(TraceLevel.Error, string.Format("... Error while stopping service (attempt {0}/{1}).", attempt, attempts), ex);
 
-                    m--;
+                    attemptsLeft--;
                     // A service that is already stopped counts as success, so no more attempts are
                     // made.
                     if (ex.InnerException != null && ex.InnerException.Message.ContainsInvariant("The service has not been started"))
                     {
                         //  Forces immediate success: it cannot go wrong as it's already stopped.
-                        m = 0;
+                        attemptsLeft = 0;
                     }
 
                     // Unlike the start loop, there is no pause after the final attempt.
-                    if (m > 0)
+                    if (attemptsLeft > 0)
                     {
                         Thread.Sleep( Properties.Settings.Default.WaitingTimeBetweenServiceStartStopAttempts );
                     }
                 }
-            } while ( m > 0 );
+            } while ( attemptsLeft > 0 );
 
             //  Ensures that no zombie remain, including a recently-created (during the prolonged execution of the Upgrader) instance of TelevisService.
             WaitForProcessTermination("TelevisService", Properties.Settings.Default.WaitingTimeBeforeCheckingForProcessToKill);
