@@ -378,23 +378,23 @@ namespace Dalvato.Go.Upgrader
                 string applicationFile = sourceFileFound[0];
                 
                 // Destination folder
-                string uptadeDataPath = Folder.UpgradeTemporary;
+                string upgradeDataPath = Folder.UpgradeTemporary;
                 string destinationFolder = Paths.TelevisFolder;
                 
                 // Unzip into tmp directory
-                FileSystemHelper.BrandNewFolder(uptadeDataPath);
-                _zipManager.UnZipFile(applicationFile, uptadeDataPath);
+                FileSystemHelper.BrandNewFolder(upgradeDataPath);
+                _zipManager.UnZipFile(applicationFile, upgradeDataPath);
                 
                 // Mimic offline driver: Driver folder => offline folder and inverse
-                MimicOfflineDriversStructure(Path.Combine(uptadeDataPath, "bin"), "C:\\Dalvato\\Televis\\bin");
+                MimicOfflineDriversStructure(Path.Combine(upgradeDataPath, "bin"), Folder.BaseGoBin);
                 // Copy files from TMP to destination
-                int copiedFilesNumber = FileSystemHelper.RecursiveCopyFiles(uptadeDataPath, destinationFolder);
+                int copiedFilesNumber = FileSystemHelper.RecursiveCopyFiles(upgradeDataPath, destinationFolder);
                 Tracer.Trace(TraceLevel.Verbose, $"> {copiedFilesNumber} files have been copied in {destinationFolder}");
 
-                FileSystemHelper.CleanFolder(uptadeDataPath, removeRootFolder: false);
+                FileSystemHelper.CleanFolder(upgradeDataPath, removeRootFolder: false);
 
                 // Create file semaphore to indicate the recent upgrade
-                FileSystemHelper.FileSemaphoreOn(FileSystemHelper.Combine("C:\\Dalvato\\Televis\\bin", "JustUpgraded"));
+                FileSystemHelper.FileSemaphoreOn(FileSystemHelper.Combine(Folder.BaseGoBin, "JustUpgraded"));
 
             }
             catch (Exception ex)
@@ -521,7 +521,7 @@ namespace Dalvato.Go.Upgrader
                 // The destination folder
                 var destinationFolder = Paths.TelevisFolder;
 
-                MimicOfflineDriversStructure(Path.Combine(sourceFolder, "bin"), "C:\\Dalvato\\Televis\\bin");
+                MimicOfflineDriversStructure(Path.Combine(sourceFolder, "bin"), Folder.BaseGoBin);
 
                 // Important: Recursive copy only, no delete. Otherwise extra files like dll.config... which do not appear in the archive, would be removed.
                 int copiedFilesNumber = FileSystemHelper.RecursiveCopyFiles(sourceFolder, destinationFolder, OnFileCopiedAction);
@@ -530,7 +530,7 @@ namespace Dalvato.Go.Upgrader
                 FileSystemHelper.CleanFolder(workingDirectory, removeRootFolder: false);
 
                 // Create file semaphore to indicate the recent upgrade
-                FileSystemHelper.FileSemaphoreOn(FileSystemHelper.Combine("C:\\Dalvato\\Televis\\bin", "JustUpgraded"));
+                FileSystemHelper.FileSemaphoreOn(FileSystemHelper.Combine(Folder.BaseGoBin, "JustUpgraded"));
 
             }
             catch (Exception ex)
@@ -576,10 +576,10 @@ namespace Dalvato.Go.Upgrader
             var binPath = Path.Combine(upgradingApplicationFolder, "bin");
             var wwwPath = Path.Combine(upgradingApplicationFolder, "www");
 
-            bool IsBinEmpty = Directory.Exists(binPath) == false || Directory.GetFiles(binPath).Length == 0;
-            bool IsWwwEmpty = Directory.Exists(wwwPath) == false || Directory.GetFiles(wwwPath).Length == 0;
+            bool isBinEmpty = Directory.Exists(binPath) == false || Directory.GetFiles(binPath).Length == 0;
+            bool isWwwEmpty = Directory.Exists(wwwPath) == false || Directory.GetFiles(wwwPath).Length == 0;
 
-            if (IsBinEmpty || IsWwwEmpty)
+            if (isBinEmpty || isWwwEmpty)
             {
                 Tracer.Trace(TraceLevel.Verbose, $"> No files to update in the v9+ application.");
                 FileSystemHelper.CleanFolder(upgradingApplicationFolder, removeRootFolder: false);
@@ -590,14 +590,14 @@ namespace Dalvato.Go.Upgrader
 
 
             // Before the transfer, check the digital signature of exe and dll during upgrade
-            var dalvatoExecutableList = Paths.GetDalvatoDllAndExe(upgradingApplicationFolder)
+            var untrustedFileList = Paths.GetDalvatoDllAndExe(upgradingApplicationFolder)
                 .Where(fileName => !DigitalSignatureVerification.VerifyWithX509ZallanexElectricOnly(fileName))
                 .ToList();
 
-            if (dalvatoExecutableList.Any())
+            if (untrustedFileList.Any())
             {
                 Tracer.Trace(TraceLevel.Error, $"The following files cannot be trusted.");
-                foreach (var file in dalvatoExecutableList)
+                foreach (var file in untrustedFileList)
                     Tracer.Trace(TraceLevel.Verbose, "\t" + file);
 
                 Tracer.Trace(TraceLevel.Error, $"Upgrade application has been aborted.");
@@ -643,7 +643,7 @@ namespace Dalvato.Go.Upgrader
                     }
                 }
 
-                MimicOfflineDriversStructure(Folder.UpgradeDrivers, "C:\\Dalvato\\Televis\\bin");
+                MimicOfflineDriversStructure(Folder.UpgradeDrivers, Folder.BaseGoBin);
                 // Copy files from upgrade location to the real location (online drivers)
                 var result = UpgradeFiles(onlineDriversFolder, Folder.GoOnlineDeviceDrivers, overwrite: true);
 
@@ -715,14 +715,14 @@ namespace Dalvato.Go.Upgrader
                 return true;
             }
 
-            var dalvatoExecutableList = files
+            var untrustedFileList = files
                 .Where(fileName => !DigitalSignatureVerification.VerifyWithX509ZallanexElectricOnly(fileName))
                 .ToList();
 
-            if (dalvatoExecutableList.Any())
+            if (untrustedFileList.Any())
             {
                 Tracer.Trace(TraceLevel.Error, $"The following files cannot be trusted.");
-                foreach (var file in dalvatoExecutableList)
+                foreach (var file in untrustedFileList)
                     Tracer.Trace(TraceLevel.Verbose, "\t" + file);
 
                 Tracer.Trace(TraceLevel.Error, "Upgrade of Service Controller has been aborted.");
