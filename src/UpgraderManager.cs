@@ -438,11 +438,11 @@ namespace Dalvato.Go.Upgrader
                 // Rename the source file to allow it to be executed
                 var sourceFile = Path.Combine(workingDirectory, Path.GetFileName(electedFile));
 
-                File.Move(electedFile, Path.Combine(workingDirectory, sourceFile));
+                File.Move(electedFile, sourceFile);
 
                 using Process? process = Process.Start(new ProcessStartInfo(sourceFile)
                 {
-                    Arguments = $"-Y",
+                    Arguments = "-Y",
                     RedirectStandardOutput = true,
                     UseShellExecute = false,
                     CreateNoWindow = true,
@@ -459,7 +459,7 @@ namespace Dalvato.Go.Upgrader
                 process.BeginOutputReadLine();
 
                 var maxDuration = TimeSpan.FromMinutes(5.0);
-                if (!process.WaitForExit((int)maxDuration.TotalMilliseconds))
+                if (!process.WaitForExit(maxDuration))
                 {
                     Tracer.Trace(TraceLevel.Error, $"> Error while applying the upgrade. The process hasn't exited after {maxDuration}.");
                     process.Kill(entireProcessTree: true);
@@ -688,13 +688,11 @@ namespace Dalvato.Go.Upgrader
 
                 // Copy files from upgrade location to the real location
                 var result = UpgradeFiles(Folder.UpgradeLanguages, Folder.GoLanguages, overwrite: true);
-                var copied = result.copiedCount;
-                var total = result.totalCount;
 
                 Tracer.Trace(TraceLevel.Info,
-                    total == 0
+                    result.totalCount == 0
                         ? $"> No language to be updated."
-                        : $"> {copied} out of {total} language(s) have been updated.");
+                        : $"> {result.copiedCount} out of {result.totalCount} language(s) have been updated.");
             }
             catch (Exception exc)
             {
